@@ -68,8 +68,9 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_GET(self):
         url = urlparse(self.path)
-        if url.path == "/oauth/authorize/" and parse_qs(url.query).get("pairing_code", [""])[0] in pairings:
-            pairings[parse_qs(url.query)["pairing_code"][0]]["completed"] = True
+        code = parse_qs(url.query).get("pairing_code", [""])[0]
+        if url.path == "/oauth/authorize/" and code in pairings:
+            pairings[code]["completed"] = True
             return self.answer(200, {"signed_in": username})
         if url.path != "/auth/me/":
             return self.answer(404)
