@@ -32,11 +32,11 @@ namespace dalralia.login.eas.mac
         
         /// <summary>
         /// Returns only the first output line, trimmed, or null if the tool cannot start or runs
-        /// past 10 seconds.
+        /// past 10 seconds, in which case it is killed.
         /// </summary>
         public string RefreshAccessToken(string userName = null)
         {
-            var p = new Process
+            using var p = new Process
             {
                 StartInfo = new ProcessStartInfo(dalrotiaTokenToolPath, (userName != null ? "-r -u "+QuoteArgument(userName) : "-r") + " " + dalrotiaTokenToolArgs)
                 {
@@ -53,13 +53,14 @@ namespace dalralia.login.eas.mac
                 {
                     return OutputAndPassthrough(p.StandardOutput.ReadLine()?.Trim());
                 }
+                p.Kill();
             }
             return null;
         }
             
         public string GetAccessToken(string userName = null)
         {
-            var p = new Process
+            using var p = new Process
             {
                 StartInfo = new ProcessStartInfo(dalrotiaTokenToolPath, (userName != null ? "-u "+QuoteArgument(userName) : string.Empty) + " " + dalrotiaTokenToolArgs)
                 {
@@ -74,6 +75,7 @@ namespace dalralia.login.eas.mac
                 {
                     return OutputAndPassthrough(p.StandardOutput.ReadLine()?.Trim());
                 }
+                p.Kill();
             }
             return null;
         }
@@ -106,7 +108,7 @@ namespace dalralia.login.eas.mac
                 // supplied again before anything is written.
                 Reset();
                 
-                var p = new Process
+                using var p = new Process
                 {
                     StartInfo = new ProcessStartInfo(dalrotiaTokenToolPath, (userName != null ? "-w -u "+QuoteArgument(userName) : "-w") + " " + dalrotiaTokenToolArgs)
                     {
@@ -134,6 +136,7 @@ namespace dalralia.login.eas.mac
                     }
 
                     Log.Error("Process did not finish in a timely manner!");
+                    p.Kill();
                 }
             }
         }

@@ -53,8 +53,8 @@ namespace dalralia.login.eas.mac
         {
              Log.Debug("Entering " + GetType().FullName + " BeforeAccessNotification()");
 
-            // Reads the stored value only to check that it exists; nothing is loaded into
-            // args.TokenCache here.
+            // Loads the stored base64 value, written in AfterAccessNotification, into
+            // args.TokenCache.
             Log.Verbose("Reading user cache from registry");
 
             try
@@ -66,6 +66,7 @@ namespace dalralia.login.eas.mac
                     Log.Debug("Leaving " + GetType().FullName + " BeforeAccessNotification()");
                     return;
                 }
+                args.TokenCache.DeserializeMsalV3(Convert.FromBase64String(b64string));
             }
             catch (Exception e)
             {
@@ -137,7 +138,7 @@ namespace dalralia.login.eas.mac
                     Log.Verbose("Writing user cache back to registry");
                     ITokenCacheSerializer serializedUserCache = args.TokenCache;
                     UserDefaults.AddValueForKeyLocal(Configuration.ConfigurationTokenCacheName,
-                        serializedUserCache.ToString());
+                        Convert.ToBase64String(serializedUserCache.SerializeMsalV3()));
                 }
                 catch (Exception e)
                 {

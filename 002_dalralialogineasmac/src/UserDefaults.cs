@@ -346,7 +346,7 @@ namespace dalralia.login.eas.mac
         {
             try
             {
-                var p = new System.Diagnostics.Process
+                using var p = new System.Diagnostics.Process
                 {
                     StartInfo = new System.Diagnostics.ProcessStartInfo("/usr/sbin/ioreg", "-rd1 -c IOPlatformExpertDevice")
                     {
@@ -361,6 +361,7 @@ namespace dalralia.login.eas.mac
                     // returned, the same as on failure.
                     return regex.Match(s).Groups[1].Value;
                 }
+                p.Kill();
             }
             catch (Exception e)
             {
