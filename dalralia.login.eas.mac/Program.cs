@@ -78,10 +78,10 @@ namespace dalralia.login.eas.mac
                 .WriteTo.File(
                     homePath + "/Library/Logs/DalroTo/dalrotia-login.log", LogEventLevel.Verbose,
                     "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] [{file}:{line}] {Message}{NewLine}{Exception}",
-                    null, 1073741824L, null, false, false, null, RollingInterval.Month, false, 6, null)
+                    rollingInterval: RollingInterval.Month, retainedFileCountLimit: 6)
                 .WriteTo.Console(verbose_output ? LogEventLevel.Verbose : LogEventLevel.Information,
-                    "{Message:l}{NewLine}", null, null, null, ConsoleTheme.None)
-                .ReadFrom.AppSettings(null, "/Library/Application Support/dalrotia/dalrotia_PrintApp/dalrotia_Logintool_loggingConfig.config")
+                    "{Message:l}{NewLine}", theme: ConsoleTheme.None)
+                .ReadFrom.AppSettings(filePath: "/Library/Application Support/dalrotia/dalrotia_PrintApp/dalrotia_Logintool_loggingConfig.config")
                 .CreateLogger();
 
             Log.Information(
