@@ -84,12 +84,12 @@ namespace dalralia.login.eas.mac
             // Expects {"root": {...}} as built in AfterAccessNotification: the entry whose Key
             // matches, and the first string of its Value holding escaped JSON with a "secret"
             // field.
-            var refreshTokens = jObject?["root"]
+            var entry = jObject?["root"]
                 ?.FirstOrDefault(x => x["Key"]?.Value<string>() == key)?["Value"]?.FirstOrDefault()?.Value<string>()
                 ?.Replace("\\\"", "\"");
             
             // A missing entry returns null, which SetTokens then stores as the token value.
-            if (refreshTokens == null)
+            if (entry == null)
             {
                 Log.Warning("Could not find '" + key + "' in tokencache json");
                 Log.Debug("Leaving " + GetType().FullName + " " + MethodInfo.GetCurrentMethod().Name + "()");
@@ -99,7 +99,7 @@ namespace dalralia.login.eas.mac
             try
             {
                 Log.Debug("Leaving " + GetType().FullName + " " + MethodInfo.GetCurrentMethod().Name + "()");
-                return JObject.Parse(refreshTokens)?["secret"]?.Value<string>();
+                return JObject.Parse(entry)?["secret"]?.Value<string>();
             }
             catch (Exception e)
             {
@@ -136,9 +136,8 @@ namespace dalralia.login.eas.mac
                 try
                 {
                     Log.Verbose("Writing user cache back to registry");
-                    ITokenCacheSerializer serializedUserCache = args.TokenCache;
                     UserDefaults.AddValueForKeyLocal(Configuration.ConfigurationTokenCacheName,
-                        Convert.ToBase64String(serializedUserCache.SerializeMsalV3()));
+                        Convert.ToBase64String(args.TokenCache.SerializeMsalV3()));
                 }
                 catch (Exception e)
                 {
