@@ -101,7 +101,7 @@ namespace dalralia.login.eas.library
                 {
                     try
                     {
-                        Process browser = Process.Start(fixedUrl);
+                        Process.Start(fixedUrl);
                         break;
                     }
                     catch (System.Exception e)
@@ -110,7 +110,7 @@ namespace dalralia.login.eas.library
                         try
                         {
                             // https://github.com/dotnet/corefx/issues/10361
-                            Process browser = Process.Start("open", fixedUrl);
+                            Process.Start("open", fixedUrl);
                             break;
                         }
                         catch (System.Exception e1)
@@ -217,7 +217,7 @@ namespace dalralia.login.eas.library
                 _tokenCacheHelper.PersistRefreshToken(response["refresh_token"] as string);
                 // One second is taken off so the stored time falls before the real expiry;
                 // expires_in 3600 gives now plus 3599 seconds.
-                var expiresOn = DateTime.Now + TimeSpan.FromSeconds((Convert.ToInt32(response["expires_in"]) - 1));
+                var expiresOn = DateTime.Now + TimeSpan.FromSeconds(Convert.ToInt32(response["expires_in"]) - 1);
                 _tokenCacheHelper.PersistExpirationTime(expiresOn);
                 Log.Information("ExpiresOn: {ExpiresOn}", expiresOn);
                 return true;

@@ -103,7 +103,7 @@ namespace dalralia.login.eas.mac
             {
                 // The tool receives "refresh","access" on standard input, the same layout
                 // WriteOutTokens uses for the tokens file.
-                var tokens = ""+ "\"" + _refreshToken + "\"" + "," + "\"" + _accessToken + "\"" + "";
+                var tokens = "\"" + _refreshToken + "\",\"" + _accessToken + "\"";
                 // Clears both fields after building the payload, so the next pair has to be
                 // supplied again before anything is written.
                 Reset();

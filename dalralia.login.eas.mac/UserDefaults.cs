@@ -206,7 +206,7 @@ namespace dalralia.login.eas.mac
                 return;
             }
 
-            var tokens = ""+ "\"" + refreshToken + "\"" + "," + "\"" + accessToken + "\"" + "";
+            var tokens = "\"" + refreshToken + "\",\"" + accessToken + "\"";
             try
             {
                 // Writes to a temp file and then swaps it in, so a failed write does not leave a
@@ -295,8 +295,8 @@ namespace dalralia.login.eas.mac
             return source.AllKeys.ToDictionary(k => k, k => source.GetValues(k));
         }
 
-        public static NameValueCollection ToNameValueCollection<tValue>(
-            this System.Collections.Generic.IDictionary<string, tValue> dictionary)
+        public static NameValueCollection ToNameValueCollection<TValue>(
+            this System.Collections.Generic.IDictionary<string, TValue> dictionary)
         {
             var collection = new NameValueCollection();
 
